@@ -133,7 +133,7 @@ namespace WallGallery
             Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/" + ticket;
             Task.Run(Accept);
         }
-        private static bool Lan(IPAddress address)
+        internal static bool Lan(IPAddress address)
         {
             byte[] b = address.GetAddressBytes();
             return b[0] == 127 || b[0] == 10 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31) || (b[0] == 192 && b[1] == 168);
@@ -158,7 +158,7 @@ namespace WallGallery
         /// The budget is passed by ref and shared across calls, so 16384 bytes caps the whole
         /// header block, not each line. End of stream throws.
         /// </summary>
-        private static string Line(Stream stream, ref int budget)
+        internal static string Line(Stream stream, ref int budget)
         {
             var bytes = new List<byte>();
             while (budget-- > 0)
