@@ -1,6 +1,10 @@
 // Stand-in for the framework's CertificateRequest, compiled into the exe only off Windows:
 // under Mono that class throws PlatformNotSupportedException. It holds just the members that
 // ShareTls.Load calls and builds the self-signed certificate with Mono.Security.
+// Mono's PKCS#12 import (btls) silently drops an RSA key whose private numbers are not minimal
+// DER, and the PKCS#12 writers pad each number to full length, so a number that starts with
+// 0x00 then a byte below 0x80 would lose the key in Load's export and import. Such a key is
+// replaced in the caller's key object by a fresh one of the same size before signing.
 using System.Collections.ObjectModel;
 using Mono.Security;
 using Mono.Security.X509;
@@ -20,6 +24,8 @@ namespace System.Security.Cryptography.X509Certificates
 
         public X509Certificate2 CreateSelfSigned(DateTimeOffset notBefore, DateTimeOffset notAfter)
         {
+            for (var p = key.ExportParameters(true); Array.Exists(new[] { p.D, p.P, p.Q, p.DP, p.DQ, p.InverseQ }, n => n[0] == 0 && n[1] < 0x80); p = key.ExportParameters(true))
+                using (var fresh = RSA.Create()) { fresh.KeySize = key.KeySize; key.ImportParameters(fresh.ExportParameters(true)); }
             var serial = new byte[8];
             using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(serial);
             serial[0] &= 0x7f;
