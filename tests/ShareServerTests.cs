@@ -70,6 +70,10 @@ public class ShareServerTests
             var paired = Parse(Call(47861, server.Fingerprint, "POST", "/pair", null, server.Code, out code));
             Assert.Equal(200, code);
             Assert.Equal(settings.token, paired["token"]);
+            // An edge between 2048 and MaxEdge still keeps a square thumbnail within MaxPixels.
+            using (var image = new Bitmap(2100, 2100)) image.Save(Path.Combine(settings.folder, "square.png"), ImageFormat.Png);
+            using (var thumb = new Bitmap(new MemoryStream(Call(47861, server.Fingerprint, "GET", "/thumb?edge=3000&id=" + ShareServer.Encode("square.png"), settings.token, null, out code))))
+                Assert.True(GalleryImageResolution.Valid(thumb.Width, thumb.Height), thumb.Size.ToString());
         }
     }
 
@@ -116,12 +120,21 @@ public class ShareServerTests
     {
         string folder = Folder(), settingsPath = Path.Combine(folder, "settings.json");
         string fingerprint = null;
-        foreach (bool resume in new[] { false, true })
-            using (var window = resume ? new MainWindow(null, true, settingsPath) : new MainWindow(folder, false, settingsPath))
+        // A folder given together with resume starts sharing once, with that folder.
+        foreach (var start in new[] { Tuple.Create(folder, false), Tuple.Create((string)null, true), Tuple.Create(folder, true) })
+            using (var window = new MainWindow(start.Item1, start.Item2, settingsPath))
             {
                 window.ShowInTaskbar = false;
-                window.Show();
-                Application.DoEvents();
+                // A second start would fail with a message box; it is closed and counted as a failure.
+                bool box = false;
+                using (var closer = new System.Windows.Forms.Timer { Interval = 3000 })
+                {
+                    closer.Tick += delegate { foreach (var form in Application.OpenForms.Cast<Form>().Where(open => open != window).ToList()) { box = true; form.Close(); } };
+                    closer.Start();
+                    window.Show();
+                    Application.DoEvents();
+                }
+                Assert.False(box);
                 var labels = window.Controls.OfType<Label>().Select(label => label.Text).ToList();
                 string code = labels.Single(text => System.Text.RegularExpressions.Regex.IsMatch(text, "^[0-9]{6}$"));
                 string shown = null;

@@ -40,10 +40,10 @@ namespace WallGallery
             // The scale is capped at 1, so Fit never enlarges. For example, 8000 × 6000 with
             // request 1024 gives scale 0.128, which yields 1024 × 768.
             double scale = Math.Min(1.0, (double)request / Math.Max(w, h));
-            // The pixel cap only tightens the scale when the request is at least MaxEdge. For
+            // The pixel cap tightens the scale whenever the scaled image would pass MaxPixels. For
             // example, 4096 × 4096 with request 4096 gives sqrt(0.25) = 0.5, which yields 2048 ×
             // 2048.
-            if (request >= MaxEdge) scale = Math.Min(scale, Math.Sqrt(MaxPixels / ((double)w * h)));
+            if ((double)w * h * scale * scale > MaxPixels) scale = Math.Min(scale, Math.Sqrt(MaxPixels / ((double)w * h)));
             // Floor keeps the result inside the limits. Max(1, …) keeps thin images from
             // collapsing: 10000 × 1 with request 100 would floor its height to 0, so it becomes 1.
             width = Math.Max(1, (int)Math.Floor(w * scale));

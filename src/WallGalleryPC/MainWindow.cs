@@ -146,8 +146,8 @@ namespace WallGalleryPC {
             ApplyLanguage();
             // Both handlers run after the form is first shown, so any message box they raise has
             // the window as its owner. A folder given at startup replaces the saved one before
-            // sharing starts.
-            if(resume) Shown+=delegate{StartShare();}; if(!String.IsNullOrEmpty(initial)) Shown+=delegate{SetFolder(initial);StartShare();};
+            // sharing starts, so resume then adds no second start.
+            if(resume && String.IsNullOrEmpty(initial)) Shown+=delegate{StartShare();}; if(!String.IsNullOrEmpty(initial)) Shown+=delegate{SetFolder(initial);StartShare();};
         }
         /// <summary>
         /// Each bound control is set once now and again every time the language is toggled.

@@ -321,10 +321,16 @@ namespace WallGalleryPC
                     // whose source returns null.
                     Check(upscaler.Get(source, 2, "", () => null,
                         out cleared, out clearedTag) == 202, "reset invalidates");
-                    Thread.Sleep(100);
-                    // The job above caches a 204 under this key, which this call reads back.
-                    Check(upscaler.Get(source, 2, "", () => input,
-                        out cleared, out clearedTag) == 204, "large image skipped");
+                    // The job above caches a 204 under this key, which these calls poll for.
+                    int skipped;
+                    DateTime until = DateTime.UtcNow.AddSeconds(90);
+                    do
+                    {
+                        Thread.Sleep(100);
+                        skipped = upscaler.Get(source, 2, "", () => input,
+                            out cleared, out clearedTag);
+                    } while (skipped == 202 && DateTime.UtcNow < until);
+                    Check(skipped == 204, "large image skipped");
                     // The source file on disk must keep its original length after upscaling.
                     Check(File.ReadAllBytes(source).Length == input.Length, "source untouched");
                 }
