@@ -43,7 +43,7 @@ namespace WallGallery
             // The pixel cap tightens the scale whenever the scaled image would pass MaxPixels. For
             // example, 4096 × 4096 with request 4096 gives sqrt(0.25) = 0.5, which yields 2048 ×
             // 2048.
-            if ((double)w * h * scale * scale > MaxPixels) scale = Math.Min(scale, Math.Sqrt(MaxPixels / ((double)w * h)));
+            scale = Math.Min(scale, Math.Sqrt(MaxPixels / ((double)w * h)));
             // Floor keeps the result inside the limits. Max(1, …) keeps thin images from
             // collapsing: 10000 × 1 with request 100 would floor its height to 0, so it becomes 1.
             width = Math.Max(1, (int)Math.Floor(w * scale));
