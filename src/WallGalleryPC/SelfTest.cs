@@ -148,7 +148,6 @@ internal static class SelfTest {
                 // D5 zero-padding keeps names in numeric order when sorted as text.
                 for (int i = 0; i < 2100; i++) File.WriteAllBytes(Path.Combine(bulk, longPrefix + i.ToString("D5") + ".png"), pngSeed);
                 string bulkEndpoint = "/list?id=" + ShareServer.Encode("bulk");
-                Stopwatch.StartNew();
                 byte[] bulkListing = Call(bulkEndpoint, "GET", null, settings.token, null, out code);
                 Check(code == 200 && bulkListing.Length > 1048576, "2100-image listing must exceed old byte cap and succeed");
                 // The serializer's default MaxJsonLength is too small for these listings, so it is

@@ -298,7 +298,7 @@ namespace WallGalleryPC {
                         VideoTranscoder.Info info = VideoTranscoder.Inspect(Path.Combine(directory, name));
                         Check(info.convert && info.duration > 55, "metadata/duration");
                         foreach (double start in new double[] { 0, 40, 10 }) {
-                            Guid ignored = Guid.NewGuid(); string session = ignored.ToString("N");
+                            string session = Guid.NewGuid().ToString("N");
                             Stopwatch wall = Stopwatch.StartNew();
                             string target = "/transcode?id=" + ShareServer.Encode(name) + "&session=" + session + "&start=" + start;
                             using (WallGallery.PcVideoTlsRelay relay = new WallGallery.PcVideoTlsRelay("127.0.0.1", 47842, server.Fingerprint, target, settings.token)) {
