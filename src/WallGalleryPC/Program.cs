@@ -297,15 +297,15 @@ namespace WallGalleryPC
                         Check(state == 200 && result != null,
                             "GPU inference mode " + mode);
                         using (MemoryStream ms = new MemoryStream(result))
-                        using (Bitmap output2 = new Bitmap(ms))
+                        using (Bitmap upscaled = new Bitmap(ms))
                         {
-                            Check(output2.Width == 128 && output2.Height == 96,
+                            Check(upscaled.Width == 128 && upscaled.Height == 96,
                                 "2x aspect");
-                            Check(output2.GetPixel(0, 0).A == 0
-                                && output2.GetPixel(64, 48).A == 255, "alpha");
+                            Check(upscaled.GetPixel(0, 0).A == 0
+                                && upscaled.GetPixel(64, 48).A == 255, "alpha");
                             // Red must exceed blue by over 50 inside the orange-red rectangle,
                             // catching swapped channels.
-                            Check(output2.GetPixel(40, 40).R > output2.GetPixel(40, 40).B + 50,
+                            Check(upscaled.GetPixel(40, 40).R > upscaled.GetPixel(40, 40).B + 50,
                                 "RGB channel order");
                         }
                         string first = tag;
