@@ -175,10 +175,11 @@ namespace WallGalleryPC {
                 while ((n = process.StandardOutput.BaseStream.Read(chunk, 0, chunk.Length)) > 0) { output.Write(chunk, 0, n); output.Flush(); }
             } finally {
                 bool cleanupEntered = false;
-                // Clears session state only if it still belongs to this request (no newer Stream
-                // or Stop moved the generation on), so a newer conversion's session and process are
-                // never forgotten; the process is killed either way.
-                try { Monitor.Enter(gate, ref cleanupEntered); if (current == process && my == generation) { current = null; session = null; } Kill(process); }
+                // Clears session state only if it still belongs to this request: no newer Stream
+                // or Stop moved the generation on, so current is this request's process or null.
+                // A newer conversion's session and process are never forgotten; the process is
+                // killed either way.
+                try { Monitor.Enter(gate, ref cleanupEntered); if (my == generation) { current = null; session = null; } Kill(process); }
                 finally { if (cleanupEntered) Monitor.Exit(gate); }
                 if (process != null) process.Dispose();
             }
